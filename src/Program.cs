@@ -20,9 +20,8 @@ namespace VirtualValidationAddOnInstaller
         {
             bool InstallErrorOccured = false;
             bool IgnorePendingReboot = false;
-            // Verbose already starts true, so "--verbose" does not change behavior; the child
-            // setups always get "--verbose".
-            bool Verbose = true;
+            // The child setups get "--verbose" only when "--verbose" is given.
+            bool Verbose = false;
 
             Helpers.SetConsoleTitle("torneTec Virtual Validation Add-On for torneTec Release 7.4");
             Console.Out.WriteLine("torneTec Virtual Validation Add-On for torneTec Release 7.4");
