@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 
 namespace VirtualValidationAddOnInstaller
@@ -255,19 +256,21 @@ namespace VirtualValidationAddOnInstaller
                                 startinfo.RedirectStandardError = true;
                                 startinfo.UseShellExecute = false;
 
-                                // Waiting for exit before reading the redirected streams can stall
-                                // if a child fills its output buffer; the output is only logged
-                                // after the child ends.
+                                // Both redirected streams are read before waiting for exit, the
+                                // error stream in the background, so a child with long output
+                                // cannot fill a pipe and stall.
                                 Process proc = Process.Start(startinfo);
-                                proc.WaitForExit();
+                                Task<string> stdErrorTask = proc.StandardError.ReadToEndAsync();
 
                                 // Read output
                                 string stdOut = proc.StandardOutput.ReadToEnd();
                                 logger.WriteLog(stdOut);
 
                                 // Read Error
-                                string stdError = proc.StandardError.ReadToEnd();
+                                string stdError = stdErrorTask.Result;
                                 logger.WriteLog(stdError);
+
+                                proc.WaitForExit();
 
                                 // Exit codes add up, e.g. codes 0 and 3 give 3; a setup that
                                 // throws when started is skipped by the empty catch and adds
