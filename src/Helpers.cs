@@ -312,8 +312,8 @@ namespace VirtualValidationAddOnInstaller
 
             if (Directory.Exists(SourceDir + Path.DirectorySeparatorChar + path))
             {
-                // Real-Time Testing setups run with "/sr" and no output redirect; only the last
-                // file's exit code is kept.
+                // Real-Time Testing setups run with "/sr" and no output redirect; exit codes add
+                // up as in InstallPatch.
                 string[] filePaths = Directory.GetFiles(SourceDir + Path.DirectorySeparatorChar + path, "RealTimeTesting*.exe");
                 if (filePaths.Length > 0)
                 {
@@ -329,7 +329,7 @@ namespace VirtualValidationAddOnInstaller
 
                             Process proc = Process.Start(startinfo);
                             proc.WaitForExit();
-                            retValue = proc.ExitCode;
+                            retValue += proc.ExitCode;
                         }
                         catch { }
                     }
