@@ -214,3 +214,38 @@ def test_finish_offers_reboot_when_a_setup_leaves_one_pending(installer):
 
     assert "torneTec Virtual Validation Add-On for torneTec Release 7.4 installed." in out
     assert "finished." in out
+
+
+def test_verbose_flag_is_handed_on_only_when_given(installer):
+    installer.install(AUTOMATIONDESK)
+    installer.setup("AutomationDesk", "DS_Patch.exe")
+
+    installer.start("--ignorependingreboot").finish()
+    installer.start("--ignorependingreboot", "--verbose").finish()
+
+    assert installer.called() == [
+        "DS_Patch.exe --nogui --ignorependingreboot --install " + AUTOMATIONDESK,
+        "DS_Patch.exe --nogui --ignorependingreboot --verbose --install " + AUTOMATIONDESK]
+
+
+def test_setup_with_long_output_is_logged(installer):
+    installer.install(AUTOMATIONDESK)
+    installer.setup("AutomationDesk", "DS_Patch.exe", script="head -c 300000 /dev/zero | tr '\\0' o\n"
+                                                            "head -c 300000 /dev/zero | tr '\\0' e >&2")
+
+    out, log = installer.start("--ignorependingreboot").finish()
+
+    assert "Installing torneTec AutomationDesk 3.6 patches:  OK" in out
+    assert "o" * 300000 in log and "e" * 300000 in log
+
+
+def test_real_time_testing_exit_codes_add_up(installer):
+    installer.install(RTT)
+    failed_once = installer.tmp / "failed_once"
+    for name in ["RealTimeTesting1.exe", "RealTimeTesting2.exe"]:
+        installer.setup("RTT", name, script='[ -e %s ] && exit 0\ntouch %s\nexit 1' % (failed_once, failed_once))
+
+    out, log = installer.start("--ignorependingreboot").finish()
+
+    assert len(installer.called()) == 2
+    assert "Installing torneTec Real-Time Testing 2.0 patches:  not OK" in out
