@@ -215,7 +215,7 @@ namespace VirtualValidationAddOnInstaller
         public static int InstallPatch(string path, string setupGUID, Logger logger, bool verbose)
         {
             // Returns 0 on success, int.MaxValue when there is nothing to install, otherwise the
-            // sum of the setup exit codes.
+            // sum of the setup exit codes, counting 1 for a setup that throws.
             int retValue = 0;
             // Special Treatment for RTT
             if (path.Equals("RTT", StringComparison.OrdinalIgnoreCase))
@@ -273,14 +273,14 @@ namespace VirtualValidationAddOnInstaller
                                 proc.WaitForExit();
 
                                 // Exit codes add up, e.g. codes 0 and 3 give 3; a setup that
-                                // throws when started is skipped by the empty catch and adds
-                                // nothing.
+                                // throws, e.g. when it cannot be started, adds 1.
                                 retValue += proc.ExitCode;
+                                proc.Close();
 
                                 // Sleep for patch registry information
                                 Thread.Sleep(5000);
                             }
-                            catch { }
+                            catch { retValue++; }
                         }
                     }
                     else
@@ -313,7 +313,7 @@ namespace VirtualValidationAddOnInstaller
             if (Directory.Exists(SourceDir + Path.DirectorySeparatorChar + path))
             {
                 // Real-Time Testing setups run with "/sr" and no output redirect; exit codes add
-                // up as in InstallPatch.
+                // up as in InstallPatch, and a setup that throws adds 1.
                 string[] filePaths = Directory.GetFiles(SourceDir + Path.DirectorySeparatorChar + path, "RealTimeTesting*.exe");
                 if (filePaths.Length > 0)
                 {
@@ -330,8 +330,9 @@ namespace VirtualValidationAddOnInstaller
                             Process proc = Process.Start(startinfo);
                             proc.WaitForExit();
                             retValue += proc.ExitCode;
+                            proc.Close();
                         }
-                        catch { }
+                        catch { retValue++; }
                     }
                 }
                 else
