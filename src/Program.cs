@@ -390,13 +390,15 @@ namespace VirtualValidationAddOnInstaller
             // Report the result of the patch setups
             if (InstallErrorOccured)
             {
-                // Errors are reported here on the console but not written to the log, and the exit
-                // code stays 0.
+                // Errors are reported on the console and in the log, and the exit code is 1.
                 Console.Out.WriteLine("One or more errors occured during of patch setups.");
+                torneTecInstallerLog.WriteLog("One or more errors occured during of patch setups.");
+                Environment.ExitCode = 1;
             }
             else
             {
                 Console.Out.WriteLine("All patch setups installed.");
+                torneTecInstallerLog.WriteLog("All patch setups installed.");
             }
 
             Console.Out.WriteLine("");
