@@ -122,13 +122,18 @@ namespace VirtualValidationAddOnInstaller
             Process[] processList = Process.GetProcesses();
             foreach(Process process in processList)
             {
-               if (process.ProcessName == processName)
+               // Case-insensitive, as GetProcessesByName matches in CheckRunningPrograms
+               if (string.Equals(process.ProcessName, processName, System.StringComparison.OrdinalIgnoreCase))
                {
                   logger.WriteLog("Stopping process: " + processName);
-                  process.Kill();
                   // Waits up to 4 seconds per process; the loop goes on even if the process has
-                  // not exited by then.
-                  process.WaitForExit(4000);
+                  // not exited by then, or has already exited or can't be stopped.
+                  try
+                  {
+                     process.Kill();
+                     process.WaitForExit(4000);
+                  }
+                  catch { }
                }
             }
          }
