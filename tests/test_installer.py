@@ -17,6 +17,7 @@ PENDING_REBOOT_KEY = LOCAL_MACHINE + "software/tornetec/_pendingreboot"
 AUTOMATIONDESK = "A897EE0C-A7C9-46C2-8B1D-E050BB6DD860"
 CONTROLDESK = "B6E82BDF-E6C4-44CE-9027-26DE90094DC0"
 HILAPI = "8D6B70A9-63D7-494C-9288-03E943181B40"
+PYTHON_EXTENSIONS = "010AA5FD-9950-455E-B560-221589539920"
 RCPHIL = "C21C05AC-0184-48EC-84C1-83A6B257FAC"
 RTT = "7E611BC9-5E2C-4558-8DB3-22DDC138912D"
 TARGETLINK64 = "1B0DDB8E-8324-4E11-AFD2-096E6DF906E"
@@ -40,12 +41,12 @@ class Installer:
             (key / "values.xml").write_text(
                 '<values><value name="InstallationRoot" type="string">%s</value></values>' % root)
 
-    def setup(self, product, name, code=0, script=""):
-        """Writes a patch setup that records its arguments in self.calls."""
+    def setup(self, product, name, code=0, script="", mode=0o755):
+        """Writes a patch setup that records its arguments in self.calls; mode 0o644 can't start."""
         path = self.dir / product / name
         path.parent.mkdir(exist_ok=True)
         path.write_text('#!/bin/sh\necho "%s $*" >> %s\n%s\nexit %d\n' % (name, self.calls, script, code))
-        path.chmod(0o755)
+        path.chmod(mode)
 
     def called(self):
         return self.calls.read_text().splitlines() if self.calls.exists() else []
@@ -131,7 +132,7 @@ def test_pending_reboot_stops_before_installing(installer, pending):
 
 def test_running_programs_cancel_retry_and_stop(installer):
     (installer.dir / "programs.txt").write_text(
-        "[GUI]\ntool = vvaigui.exe\n[GUIless]\nservice = vvaiservice.exe\nbroken line\n")
+        "[GUI]\ntool = vvaigui.exe\n[GUIless]\nservice = VVAIService.exe\nbroken line\n")
     installer.start_program("vvaigui")
 
     out, log = installer.start().key("(Y)es or (N)o", "y").key("(R)etry or (C)ancel", "c").finish()
@@ -152,7 +153,7 @@ def test_running_programs_cancel_retry_and_stop(installer):
     assert "OK\r\n" in out
     assert "No supported installations found." in out
     assert service.poll() is not None
-    assert "Stopping process: vvaiservice" in log
+    assert "Stopping process: VVAIService" in log
     assert "Error in line 5: no '=' found." in log
 
 
@@ -162,6 +163,8 @@ def test_detects_products_and_installs_patches(installer):
     installer.install(CONTROLDESK)
     installer.setup("ControlDesk", "DS_Broken.exe", code=3)
     installer.install(HILAPI)
+    installer.install(PYTHON_EXTENSIONS)
+    installer.setup("torneTec Python Extensions", "DS_Python.exe", mode=0o644)
     installer.install(RCPHIL + "1", root="/elsewhere")
     installer.install(RCPHIL + "2", root=str(installer.tmp))
     installer.setup("RCP_HIL", "DS_Rcp.exe")
@@ -178,6 +181,7 @@ def test_detects_products_and_installs_patches(installer):
     assert "Installing torneTec AutomationDesk 3.6 patches:  OK" in out
     assert "Installing torneTec ControlDesk 4.3 patches:  not OK" in out
     assert "Installing torneTec HIL API .NET 1.3 patches:  nothing to install" in out
+    assert "Installing torneTec Python Extensions 1.3 patches:  not OK" in out
     assert "Installing torneTec RCP & HIL 7.4 patches:  OK" in out
     assert "Installing torneTec Real-Time Testing 2.0 patches:  OK" in out
     assert "Installing torneTec TargetLink x64 patches for instance 2:  OK" in out
@@ -190,6 +194,8 @@ def test_detects_products_and_installs_patches(installer):
     assert all(" --nogui --ignorependingreboot " in call and " --install " in call
                for call in installer.called() if call.startswith("DS_"))
     assert "Supported installations found:" in log
+    assert "One or more errors occured during of patch setups." in log
+    assert installer.child.exitstatus == 1
 
 
 def test_finish_offers_reboot_when_a_setup_leaves_one_pending(installer):
@@ -248,4 +254,10 @@ def test_real_time_testing_exit_codes_add_up(installer):
     out, log = installer.start("--ignorependingreboot").finish()
 
     assert len(installer.called()) == 2
+    assert "Installing torneTec Real-Time Testing 2.0 patches:  not OK" in out
+
+    shutil.rmtree(installer.dir / "RTT")
+    installer.setup("RTT", "RealTimeTesting1.exe", mode=0o644)
+    out, log = installer.start("--ignorependingreboot").finish()
+
     assert "Installing torneTec Real-Time Testing 2.0 patches:  not OK" in out
