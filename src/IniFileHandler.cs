@@ -26,20 +26,12 @@ namespace VirtualValidationAddOnInstaller
 
       public Section GetSection(string name)
       {
-         Section pSection = null;
-
-         pSection = Sections.GetSection(name);
-
-         return pSection;
+         return Sections.GetSection(name);
       }
 
       public Section GetSection(int index)
       {
-         Section pSection = null;
-
-         pSection = Sections.GetSection(index);
-
-         return pSection;
+         return Sections.GetSection(index);
       }
 
       /// <summary>
