@@ -14,7 +14,7 @@ namespace VirtualValidationAddOnInstaller
 
         // Dictionary of settings, with key being setting name and
         // value is list of its value(s)
-        private Dictionary<string, System.Collections.Generic.IList<string>> m_Settings = new Dictionary<string, System.Collections.Generic.IList<string>>();
+        private Dictionary<string, IList<string>> m_Settings = new Dictionary<string, IList<string>>();
 
         /// <summary>
         /// Constructor
@@ -72,7 +72,7 @@ namespace VirtualValidationAddOnInstaller
         /// <summary>
         /// Attribute. All settings as dictionary.
         /// </summary>
-        public Dictionary<string, System.Collections.Generic.IList<string>> Settings
+        public Dictionary<string, IList<string>> Settings
         {
             get { return m_Settings; }
         }
