@@ -88,7 +88,7 @@ namespace VirtualValidationAddOnInstaller
             // installation keys.
             string[] InstanceGUID = { "1", "2", "3", "4", "5", "6", "7", "8", "9", "A", "B", "C", "D", "E", "F" };
 
-            string rtuiGUID = "";
+            string rcpHilInstanceGUID = "";
 
             // Only an instance whose InstallationRoot matches TORNETEC_ROOT (case-insensitive) is
             // chosen; without that variable nothing is found. If several match, the last one wins.
@@ -114,7 +114,7 @@ namespace VirtualValidationAddOnInstaller
                                 string value = key.GetValue("InstallationRoot").ToString();
                                 if (value.Equals(TORNETEC_ROOT, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    rtuiGUID = RcpHilGUID + instance;
+                                    rcpHilInstanceGUID = RcpHilGUID + instance;
                                 }
                                 else
                                 {
@@ -127,7 +127,7 @@ namespace VirtualValidationAddOnInstaller
                     }
                 }
             }
-            return rtuiGUID;
+            return rcpHilInstanceGUID;
         }
 
         /// <summary>
